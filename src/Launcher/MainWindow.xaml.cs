@@ -260,7 +260,7 @@ public partial class MainWindow : Window
                     && known == $"{fi.Length}|{fi.LastWriteTimeUtc.Ticks}|{md5.ToLowerInvariant()}")
                     return true;
                 string? hash = null;
-                try { hash = Md5(path); } catch { }
+                try { hash = Md5OfFile(path); } catch { }
                 hashed++;
                 if (hash == null || !string.Equals(hash, md5, StringComparison.OrdinalIgnoreCase)) return false;
                 IndexPut(index, key, path, md5);
@@ -729,7 +729,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            if (!string.Equals(Md5(part), md5, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Md5OfFile(part), md5, StringComparison.OrdinalIgnoreCase))
             {
                 try { File.Delete(part); } catch { }
                 Interlocked.Add(ref _bytesDone, -mine); mine = 0;

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             _ = LoadStatusAsync(); // status ao vivo: separado do feed, falha = some o ponto na hora
             _statusTimer.Tick += async (_, _) => await LoadStatusAsync();
             _statusTimer.Start();
-            await RunFlowAsync(forceRepair: args.Any(a => a.Equals("--repair", StringComparison.OrdinalIgnoreCase)));
+            await RunFlowAsync(forceVerify: args.Any(a => a.Equals("--repair", StringComparison.OrdinalIgnoreCase)));
         };
     }
 
