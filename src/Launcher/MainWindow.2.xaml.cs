@@ -24,6 +24,27 @@ namespace BravoFen;
 
 public partial class MainWindow : Window
 {
+    // Download com tentativas: trava marca a CDN lenta; tentativa par (ou CDN lenta) vai pelo espelho
+    Task DownloadWithRetryAsync(string url, string finalPath, string md5, bool resume = false)
+    {
+        long mine = 0;      // bytes desta tentativa ja somados em _bytesDone
+        int tries = 0;
+        return WithRetryAsync(async () =>
+        {
+            try
+            {
+                await DownloadOnceAsync(_cdnSlow || (++tries & 1) == 0 ? ViaMirror(url) : url, finalPath, md5, resume,
+                    n => { Interlocked.Add(ref _bytesDone, n); mine += n; });
+            }
+            catch (Exception ex)
+            {
+                Interlocked.Add(ref _bytesDone, -mine); mine = 0;     // tentativa falhou: devolve os bytes
+                if (ex is CdnStallException) MarkCdnSlow(ex.Message);
+                throw;
+            }
+        }, "Download " + Path.GetFileName(finalPath));
+    }
+
     async Task DownloadOnceAsync(string url, string finalPath, string md5, bool resume, Action<long> add)
     {
         var tmp = finalPath + ".part";
@@ -155,7 +176,7 @@ public partial class MainWindow : Window
         await WithRetryAsync(async () =>
         {
             Interlocked.Exchange(ref _bytesDone, 0); // tentativa anterior falhou: recomeca a contagem
-            var url = "https://game.example/launcher/Launcher.exe?h=" + sha;   // h muda a URL: CDN nao serve o .new antigo
+            var url = LauncherSelfUrl + "?h=" + sha;   // h muda a URL: CDN nao serve o .new antigo
             if (_cdnSlow || (++selfTry & 1) == 0) url = ViaMirror(url); // espelho so na tentativa par
             using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();

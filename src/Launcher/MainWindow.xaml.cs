@@ -301,7 +301,7 @@ public partial class MainWindow : Window
             {
                 _curFile = f.Name; string dest = Path.Combine(dataDir, f.Name);
                 string url = ToUrl(f.Url);
-                await DownloadToAsync(url, dest, f.Hash);
+                await DownloadWithRetryAsync(url, dest, f.Hash);
             });
             _streams = 1;
 
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
                 _curFile = e.Path;
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 string rel = string.Join('/', e.Path.Split('/').Select(part => Uri.EscapeDataString(part)));
-                await DownloadToAsync(ExtrasBaseUrl + rel + "?h=" + e.Hash, dest, e.Hash);
+                await DownloadWithRetryAsync(ExtrasBaseUrl + rel + "?h=" + e.Hash, dest, e.Hash);
             }
 
             foreach (var f in pendBins)
@@ -430,11 +430,12 @@ public partial class MainWindow : Window
                 if (!resumeOk)
                 {
                     try { File.Delete(zip); } catch { }
+                    _bytesTotal = b.Size; _bytesDone = 0;           // a conferencia somou o zip velho
                     SetState("installing");                      // volta pra barra de download
                 }
             }
 
-            if (!resumeOk) await DownloadToAsync(url + "?h=" + b.Hash, zip, b.Hash, resume: true);
+            if (!resumeOk) await DownloadWithRetryAsync(url + "?h=" + b.Hash, zip, b.Hash, resume: true);
 
             await Task.Run(() => ExtractWithProgress(zip, Dir));
             File.Delete(zip);
@@ -657,7 +658,7 @@ public partial class MainWindow : Window
     private static async Task<Manifest> FetchManifestAsync()
     {
         string json = "";
-        await WithRetryAsync(async () => json = await Http.GetStringAsync("https://updates.example/launcher/manifest.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds()), "Manifest");
+        await WithRetryAsync(async () => json = await Http.GetStringAsync(ManifestUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds()), "Manifest");
         var m = JsonSerializer.Deserialize<Manifest>(json) ?? throw new Exception("Manifest invalido");
         if (m.Files == null || m.Files.Count == 0) throw new Exception("Manifest vazio");
         return m;

@@ -323,7 +323,7 @@ public partial class MainWindow : Window
                             if (s - prev < 400) break;
                             if (Interlocked.CompareExchange(ref _speedMark, (long)s, prev) != prev) continue;
                             long b = Volatile.Read(ref _bytesDone);
-                            _speed = _speed * 0.7 + (b - prev) * 1000.0 / Math.Max(1, s - prev) * 0.3;
+                            _speed = b * 1000.0 / Math.Max(1, s);
                             break;
                         }
                     });
