@@ -189,6 +189,31 @@ public partial class MainWindow : Window
         ShowToast(T(_cfg.AutoOpen ? "t_auto_on" : "t_auto_off"));
     }
 
+    private void TabNews_Click(object s, MouseButtonEventArgs e) { CancelAutoOpen(); _showEvents = false; RenderNews(); }
+    private void TabEvents_Click(object s, MouseButtonEventArgs e) { CancelAutoOpen(); _showEvents = true; RenderNews(); }
+    private void FeatMore_Click(object s, MouseButtonEventArgs e) { CancelAutoOpen(); OpenUrl(_feed?.News?.FirstOrDefault()?.Url); }
+    private void SeeAll_Click(object s, MouseButtonEventArgs e) { CancelAutoOpen(); OpenUrl(SiteUrl); }
+
+    // limite: sem limite > 1 > 2 > 5 > 10 MB/s > sem limite
+    private void SpeedSel_Click(object s, RoutedEventArgs e)
+    {
+        CancelAutoOpen();
+        int[] steps = { 0, 1, 2, 5, 10 };
+        _cfg.SpeedLimitMb = steps[(Array.IndexOf(steps, _cfg.SpeedLimitMb) + 1) % steps.Length];
+        _cfg.Save();
+        ApplyTexts();
+    }
+
+    // idioma: Portugues > English > Espanol > Portugues; o feed vem de novo no idioma novo
+    private void LangSel_Click(object s, RoutedEventArgs e)
+    {
+        CancelAutoOpen();
+        _cfg.Lang = L == 0 ? "en" : L == 1 ? "es" : "pt";
+        _cfg.Save();
+        ApplyTexts();
+        _ = LoadFeedAsync();
+    }
+
     private void ApplyTexts()
     {
         foreach (var (key, pill) in _nav) ((TextBlock)((StackPanel)pill.Child).Children[1]).Text = T(key).ToUpper(CultureInfo.CurrentCulture);
