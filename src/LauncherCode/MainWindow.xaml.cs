@@ -24,18 +24,18 @@ public partial class MainWindow : Window
 {
     // ---------------------------- constantes
     const string BaseCdCache = "Launcher.basecd";
-    const string BaseUrl = "https://game.example/launcher/";
-    const string ManifestUrl = BaseUrl + "manifest.json";
-    const string FeedUrl = BaseUrl + "feed.php";
-    const string FilesBaseUrl = BaseUrl + "files/";
-    const string ExtrasBaseUrl = BaseUrl + "extras/";
-    const string LauncherSelfUrl = BaseUrl + "Launcher.exe";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("BRAVOFEN_URL") ?? "https://game.example/launcher/";
+    static readonly string ManifestUrl = BaseUrl + "manifest.json";
+    static readonly string FeedUrl = BaseUrl + "feed.php";
+    static readonly string FilesBaseUrl = BaseUrl + "files/";
+    static readonly string ExtrasBaseUrl = BaseUrl + "extras/";
+    static readonly string LauncherSelfUrl = BaseUrl + "Launcher.exe";
     const string SiteUrl = "https://game.example";
     const string VersionFile = "Version.txt";
     const string LogFile = "Launcher.log";
 
     const string LauncherBuild = "2.1.4";
-    const string MirrorBaseUrl = "https://dl.game.example/launcher/";
+    static readonly string MirrorBaseUrl = Environment.GetEnvironmentVariable("BRAVOFEN_MIRROR_URL") ?? "https://dl.game.example/launcher/";
     static volatile bool _cdnSlow;
     const int MaxDownloadAttempts = 4;
     static readonly string[] BaseSkipRootDirs =
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 
     int _filesDone, _filesTotal;
 
-    const string StatusUrl = BaseUrl + "status.json";
+    static readonly string StatusUrl = BaseUrl + "status.json";
     static readonly HttpClient RangeHttp = new(new SocketsHttpHandler
     {
         ConnectTimeout = TimeSpan.FromSeconds(5),
