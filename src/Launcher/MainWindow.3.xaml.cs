@@ -111,8 +111,7 @@ public partial class MainWindow : Window
     static readonly string[] ByteStates = { "self", "installing", "extracting", "update", "basecheck", "baserepair" };
 
     // passo em andamento: jogar e conferir esperam
-    private bool Busy => _state is "connecting" or "self" or "installing" or "extracting" or "checking"
-        or "update" or "basecheck" or "baserepair" or "opening";
+    private bool Busy => ByteStates.Contains(_state) || _state is "connecting" or "checking" or "opening";
 
     // chamado tambem do worker (ExtractWithProgress): pinta pelo Dispatcher
     private void SetState(string state, string? detail = null) => Dispatcher.Invoke(() =>
