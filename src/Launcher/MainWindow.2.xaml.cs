@@ -82,6 +82,7 @@ public partial class MainWindow : Window
                 await output.WriteAsync(buf.AsMemory(0, n));
                 add(n);
                 var wasPaused = _pauseGate != null;
+                if (wasPaused) cts.CancelAfter(Timeout.InfiniteTimeSpan); // pausado nao conta no prazo de 20 s
                 await WaitIfPaused();
                 stallBytes += n;
                 var limit = _cfg.SpeedLimitMb * 1024L * 1024L / Math.Max(1, _streams);

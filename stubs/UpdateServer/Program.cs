@@ -2,6 +2,7 @@
 // Ao iniciar: zipa base/ em cliente.zip e monta manifest.json com o MD5 e o tamanho de files/, extras/
 // e do zip (LauncherHash = SHA-256 do Launcher.exe ao lado, se houver). Serve em /launcher/ e de novo
 // no espelho /mirror/launcher/, com Range nos downloads. Iniciar com --urls http://127.0.0.1:5080
+// Com maintenance.txt ao lado ao iniciar, o manifest diz Maintenance = true e MaintenanceMessage = o texto dele.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,6 +13,7 @@ var app = WebApplication.CreateBuilder(args).Build();
 string root = app.Environment.ContentRootPath;
 string filesDir = Path.Combine(root, "files"), extrasDir = Path.Combine(root, "extras");
 string zip = Path.Combine(root, "cliente.zip"), self = Path.Combine(root, "Launcher.exe");
+string maint = Path.Combine(root, "maintenance.txt");
 
 string Md5(string p) { using var fs = File.OpenRead(p); return Convert.ToHexStringLower(MD5.HashData(fs)); }
 
@@ -31,7 +33,8 @@ string all = string.Join("|", files.Select(f => f.Hash).Concat(extras.Select(e =
 var manifest = new
 {
     Version = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(all)))[..8],
-    Maintenance = false,
+    Maintenance = File.Exists(maint),
+    MaintenanceMessage = File.Exists(maint) ? File.ReadAllText(maint).Trim() : null,
     LauncherHash = File.Exists(self) ? Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(self))) : null,
     Base = new { Url = "cliente.zip", Hash = zipHash, Size = new FileInfo(zip).Length },
     Files = files,
