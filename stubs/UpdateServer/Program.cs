@@ -14,6 +14,7 @@ string root = app.Environment.ContentRootPath;
 string filesDir = Path.Combine(root, "files"), extrasDir = Path.Combine(root, "extras");
 string zip = Path.Combine(root, "cliente.zip"), self = Path.Combine(root, "Launcher.exe");
 string maint = Path.Combine(root, "maintenance.txt");
+string? maintText = File.Exists(maint) ? File.ReadAllText(maint).Trim() : null;
 
 string Md5(string p) { using var fs = File.OpenRead(p); return Convert.ToHexStringLower(MD5.HashData(fs)); }
 
@@ -33,8 +34,8 @@ string all = string.Join("|", files.Select(f => f.Hash).Concat(extras.Select(e =
 var manifest = new
 {
     Version = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(all)))[..8],
-    Maintenance = File.Exists(maint),
-    MaintenanceMessage = File.Exists(maint) ? File.ReadAllText(maint).Trim() : null,
+    Maintenance = maintText != null,
+    MaintenanceMessage = maintText,
     LauncherHash = File.Exists(self) ? Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(self))) : null,
     Base = new { Url = "cliente.zip", Hash = zipHash, Size = new FileInfo(zip).Length },
     Files = files,
