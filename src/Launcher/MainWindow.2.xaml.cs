@@ -216,6 +216,7 @@ public partial class MainWindow : Window
         var args = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\""));
         var script =
             "@echo off\n" +
+            "chcp 65001 >nul\n" + // o .bat sai em UTF-8: o cmd le as linhas seguintes nessa pagina
             ":wait\n" +
             $"tasklist /FI \"PID eq {pid}\" 2>nul | find \"{pid}\" >nul\n" +
             "if not errorlevel 1 (timeout /t 1 /nobreak >nul & goto wait)\n" +
