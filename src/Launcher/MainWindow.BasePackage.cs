@@ -277,10 +277,10 @@ public partial class MainWindow : Window
 
     static uint Crc32OfFile(string p)
     {
-        var crc0 = new Crc32(); using var fs = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
+        var crc = new Crc32(); using var fs = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan);
         var buf = new byte[1024 * 1024]; int n;
-        while ((n = fs.Read(buf, 0, buf.Length)) > 0) crc0.Append(buf.AsSpan(0, n));
-        return crc0.GetCurrentHashAsUInt32();
+        while ((n = fs.Read(buf, 0, buf.Length)) > 0) crc.Append(buf.AsSpan(0, n));
+        return crc.GetCurrentHashAsUInt32();
     }
 
     // Reparo dos avulsos do pacote: agrupa por proximidade (<=1 MiB de lixo por salto, trechos
@@ -362,12 +362,12 @@ public partial class MainWindow : Window
                 req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(from, to);
                 using var resp = await RangeHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
                 resp.EnsureSuccessStatusCode();
-                long start = to - from + 1;
+                long length = to - from + 1;
                 await using (var net = await resp.Content.ReadAsStreamAsync())
                 await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
                 {
                     var buf = new byte[65536];
-                    long left = start;
+                    long left = length;
                     while (left > 0)
                     {
                         int n = await net.ReadAsync(buf, 0, (int)Math.Min(buf.Length, left));
@@ -407,13 +407,13 @@ public partial class MainWindow : Window
         {
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             string tmp = dest + ".part";
-            var cp = new Crc32(); long total = 0;
+            var crc = new Crc32(); long total = 0;
             using (var o = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
             {
                 var b = new byte[65536]; int n;
-                while ((n = src.Read(b, 0, b.Length)) > 0) { o.Write(b, 0, n); cp.Append(b.AsSpan(0, n)); total += n; }
+                while ((n = src.Read(b, 0, b.Length)) > 0) { o.Write(b, 0, n); crc.Append(b.AsSpan(0, n)); total += n; }
             }
-            if (total != e.USize || cp.GetCurrentHashAsUInt32() != e.Crc)
+            if (total != e.USize || crc.GetCurrentHashAsUInt32() != e.Crc)
             {
                 try { File.Delete(tmp); } catch { }
                 throw new Exception($"CRC/tamanho nao bate ({total}/{e.USize})");

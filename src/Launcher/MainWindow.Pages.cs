@@ -89,9 +89,9 @@ public partial class MainWindow : Window
     {
         if (_manifest?.Base is not { } b || b.Url == null || b.Size <= 0) return;
 
-        BaseIndex mine;
-        List<(BaseEntry e, string hash)> bad;
-        try { (mine, bad) = await CheckBaseAsync(full); }
+        BaseIndex idx;
+        List<(BaseEntry e, string dest)> bad;
+        try { (idx, bad) = await CheckBaseAsync(full); }
         catch (Exception ex) when (!full)
         {
             Log($"Pacote base: conferencia pulada ({ex.Message})");
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                 AskCloseGame();
                 throw new OperationCanceledException("jogo aberto");
             }
-            await RepairBaseAsync(mine, bad);
+            await RepairBaseAsync(idx, bad);
         }
         _cfg.BaseChecked = (b.Hash ?? "").ToLowerInvariant();
         _cfg.Save();
