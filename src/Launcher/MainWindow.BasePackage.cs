@@ -308,12 +308,11 @@ public partial class MainWindow : Window
         {
             await Parallel.ForEachAsync(runs, new ParallelOptions { MaxDegreeOfParallelism = _streams }, async (g, ct) =>
             {
-                string url = idx.Url;
                 long from = g[0].e.Offset, to = g[^1].e.End;
                 string slice = Path.Combine(Dir, $"Launcher.base.{Interlocked.Increment(ref seq):000}.tmp");
                 try
                 {
-                    await DownloadRangeToFileAsync(url, from, to, idx.ZipSize, slice, n =>
+                    await DownloadRangeToFileAsync(idx.Url, from, to, idx.ZipSize, slice, n =>
                     {
                         Interlocked.Add(ref _bytesDone, n);
                         for (; ; )
@@ -322,8 +321,7 @@ public partial class MainWindow : Window
                             long prev = Interlocked.Read(ref _speedMark);
                             if (s - prev < 400) break;
                             if (Interlocked.CompareExchange(ref _speedMark, (long)s, prev) != prev) continue;
-                            long b = Volatile.Read(ref _bytesDone);
-                            _speed = b * 1000.0 / Math.Max(1, s);
+                            _speed = Volatile.Read(ref _bytesDone) * 1000.0 / Math.Max(1, s);
                             break;
                         }
                     });
@@ -350,7 +348,7 @@ public partial class MainWindow : Window
 
     async Task DownloadRangeToFileAsync(string url, long from, long to, long total, string dest, Action<long>? add)
     {
-        var dir = Path.GetDirectoryName(dest)!; Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
         var tmp = dest + ".part";
         Exception? last = null;
         for (int attempt = 0; attempt < MaxDownloadAttempts; attempt++)

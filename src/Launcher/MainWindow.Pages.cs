@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         UpdTitle.Text = T("upd"); UpdSub.Text = T("updsub");
         CfgTitle.Text = T("cfgtitle"); CfgSub.Text = T("cfgsub");
         SpeedLbl.Text = T("speed"); LangLbl.Text = T("lang");
-        SpeedSel.Content = (_cfg.SpeedLimitMb > 0 ? $"{_cfg.SpeedLimitMb} MB/s" : T("nolimit"))+ "  ▸"; ;
+        SpeedSel.Content = (_cfg.SpeedLimitMb > 0 ? $"{_cfg.SpeedLimitMb} MB/s" : T("nolimit"))+ "  ▸";
         LangSel.Content = (L == 1 ? "English" : L == 2 ? "Español" : "Português") + "  ▸";
         BuildCfgCards(); // rotulos dos cards do menu Configuracoes
         RenderNews(); RenderChangelog(); // textos do feed no idioma atual

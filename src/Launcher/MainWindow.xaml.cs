@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
     private async Task RunFlowAsync(bool forceVerify)
     {
-        Log("==================== Launcher 2.1.4 ====================");
+        Log($"==================== Launcher {LauncherBuild} ====================");
         SetState("connecting");
 
         try
@@ -107,8 +107,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            bool installed = IsInstalled();
-            if (!installed)
+            if (!IsInstalled())
             {
                 if (IsPartialInstall())
                 {
@@ -291,7 +290,7 @@ public partial class MainWindow : Window
                 throw new OperationCanceledException("jogo aberto");
             }
 
-            _bytesTotal = pendBins.Sum(f => (long)f.Size) + pendEx.Sum(e => (long)e.Size);
+            _bytesTotal = pendBins.Sum(f => f.Size) + pendEx.Sum(e => e.Size);
             _bytesDone = 0;
             _speed = 0; _speedMark = 0; _speedClock.Restart();
             SetState("update");
@@ -300,8 +299,7 @@ public partial class MainWindow : Window
             await Parallel.ForEachAsync(pendBins, new ParallelOptions { MaxDegreeOfParallelism = _streams }, async (f, _) =>
             {
                 _curFile = f.Name; string dest = Path.Combine(dataDir, f.Name);
-                string url = ToUrl(f.Url);
-                await DownloadWithRetryAsync(url, dest, f.Hash);
+                await DownloadWithRetryAsync(ToUrl(f.Url), dest, f.Hash);
             });
             _streams = 1;
 
@@ -373,10 +371,10 @@ public partial class MainWindow : Window
     private void AskInstall()
     {
         if (_manifest?.Base == null) { Ask(T("m_inst_t"), T("m_nobase"), null, null, null, T("ok"), null); return; }
-        long need = _manifest.Base.Size * 2 + (_manifest.Files?.Sum(f => (long)f.Size) ?? 0);
+        long need = _manifest.Base.Size * 2 + (_manifest.Files?.Sum(f => f.Size) ?? 0);
         string free = "";
         try { free = T("free", FmtSize(new DriveInfo(Path.GetPathRoot(Dir)!).AvailableFreeSpace)); } catch { }
-        Ask(T("m_inst_t"), T("m_inst_d", FmtSize(_manifest.Base.Size + (_manifest.Files?.Sum(f => (long)f.Size) ?? 0))),
+        Ask(T("m_inst_t"), T("m_inst_d", FmtSize(_manifest.Base.Size + (_manifest.Files?.Sum(f => f.Size) ?? 0))),
             Dir.TrimEnd('\\') + "    " + free,
             T("m_inst_b1"), ChangeInstallFolder,
             T("m_inst_b2"), async () =>
